@@ -497,5 +497,14 @@ namespace Updater
 
     }
 
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.Run(new MainForm());
+        }
+    }
 
 }
