@@ -19,13 +19,13 @@ namespace Updater
                 if ((line.Length == 0) || line.StartsWith(";"))
                     continue;
 
+                int pos = line.IndexOf('=');
                 if (line.StartsWith("[") && line.EndsWith("]"))
                 {
                     section = line.Substring(1, line.Length - 2).Trim();
                 }
-                else if (line.IndexOf('=') > 0)
+                else if (pos > 0)
                 {
-                    int pos = line.IndexOf('=');
                     values[section + "\n" + line.Substring(0, pos).Trim()] = line.Substring(pos + 1).Trim();
                 }
             }
