@@ -115,13 +115,13 @@ namespace Updater
                 return (testresult == "OK"); 
             }
             
-            //If that failed, try SSL3 instead
+            //If that failed, try TLS 1.2 once more, never SSL3
 
             success = true;
             try
             {
                 ServicePointManager.Expect100Continue = true;
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 WebClient client = new WebClient();
 
                 string testdata = UpdateURI.Scheme + @"://" + UpdateURI.Host;

@@ -58,6 +58,7 @@ namespace Updater.Tests
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", UpdateServer.FreePort());
 
             Assert.False(new updater().TestConnection());
+            Assert.False(ServicePointManager.SecurityProtocol.HasFlag(SecurityProtocolType.Ssl3));
         }
 
         [Fact]
