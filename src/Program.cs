@@ -147,10 +147,10 @@ namespace Updater
 
             try
             {
-                WebClient jsonFile = new WebClient();
-                jsonFile.Encoding = System.Text.Encoding.UTF8;
+                WebClient client = new WebClient();
+                client.Encoding = System.Text.Encoding.UTF8;
 
-                string content = jsonFile.DownloadString(UpdateURL);
+                string content = client.DownloadString(UpdateURL);
                 RemoteFilelist = new updater.FileList(content);
                 updater.FileList localFilelist = GetFiles(IniPath, IniPath);
 
@@ -178,9 +178,9 @@ namespace Updater
 
             try
             {
-                WebClient jsonFile = new WebClient();
-                jsonFile.Encoding = System.Text.Encoding.UTF8;
-                string content = jsonFile.DownloadString(updateFile);
+                WebClient client = new WebClient();
+                client.Encoding = System.Text.Encoding.UTF8;
+                string content = client.DownloadString(updateFile);
                 RemoteFilelist = new updater.FileList(content);
 
                 sFileList = content;
