@@ -242,24 +242,24 @@ namespace Updater
 
         private int CompareFilelists(updater.FileList filelist, updater.FileList localFilelist)
         {
-            int updatesred = 0;
+            int updatesNeeded = 0;
             foreach (updater.File rf in filelist.Files)
             {
                 SendProgress(1);
                 updater.File lf = localFilelist.Find(rf);
                 if (lf == null)
                 {
-                    updatesred++;
+                    updatesNeeded++;
                     Console.WriteLine(string.Format("New file: {0}, {1}", rf.path, rf.file));
                 }
                 else if (lf.checksum != rf.checksum)
                 {
                     Console.WriteLine(string.Format("Changed file: {0}", rf.file));
-                    updatesred++;
+                    updatesNeeded++;
                 }
 
             }
-            return updatesred;
+            return updatesNeeded;
         }
         
         private void SendProgress(long value)
