@@ -365,9 +365,7 @@ namespace Updater
             for (int x = lastCommonRoot + 1; x < toDirectories.Length; x++)
                 relativePath.Add(toDirectories[x]);
             // create relative path
-            string[] relativeParts = new string[relativePath.Count];
-            relativePath.CopyTo(relativeParts, 0);
-            return string.Join(Path.DirectorySeparatorChar.ToString(), relativeParts);
+            return string.Join(Path.DirectorySeparatorChar.ToString(), relativePath);
         }
 
 
