@@ -16,11 +16,11 @@ namespace Updater.Tests
 
         public UpdateServer()
         {
-            string stub = AppDomain.CurrentDomain.BaseDirectory;
-            while (!System.IO.File.Exists(Path.Combine(stub, "stubs", "update_server.py")))
-                stub = Path.GetDirectoryName(stub.TrimEnd(Path.DirectorySeparatorChar));
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!System.IO.File.Exists(Path.Combine(root, "stubs", "update_server.py")))
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
             Directory.CreateDirectory(Releases);
-            server = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" {1} \"{2}\"", Path.Combine(stub, "stubs", "update_server.py"), Port, Releases)) { UseShellExecute = false });
+            server = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" {1} \"{2}\"", Path.Combine(root, "stubs", "update_server.py"), Port, Releases)) { UseShellExecute = false });
             for (int i = 0; i < 100; i++)
             {
                 try
